@@ -58,7 +58,7 @@ namespace IXVEVO.Omen.VirtualAudio.AudioUtility
         public bool IsPlayed => _wavePlayer != null && _wavePlayer.PlaybackState == PlaybackState.Playing;
         
         public bool IsPaused =>_wavePlayer != null && _wavePlayer.PlaybackState == PlaybackState.Paused;
-        public bool IsStopped => _wavePlayer != null && _wavePlayer.PlaybackState == PlaybackState.Stopped;
+        public bool IsStopped => _wavePlayer == null || _wavePlayer.PlaybackState == PlaybackState.Stopped;
 
         /// <summary>
         /// Resumes an existing player, or builds one from the file. Nothing is created when the
