@@ -22,7 +22,10 @@ namespace AudioUtility.Example
             string recording;
             using (var recorder = new AudioRecorder(AudioDevices.GetDefaultCaptureDevice(), level => Console.WriteLine($"Input level: {level}")))
             {
-                recorder.Record();
+                if (!recorder.Record())
+                {
+                    return;
+                }
                 Thread.Sleep(3000);
                 recorder.Stop();
                 recording = recorder.GetRecordFile();

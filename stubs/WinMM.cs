@@ -7,30 +7,25 @@ namespace NAudio.Wave
 {
     public static class WaveIn
     {
-        public static int DeviceCount => Endpoints().Count();
+        public static int DeviceCount => WaveOut.Endpoints(DataFlow.Capture).Count();
 
         public static WaveInCapabilities GetCapabilities(int devNumber)
         {
-            MMDevice device = Endpoints().ElementAt(devNumber);
+            MMDevice device = WaveOut.Endpoints(DataFlow.Capture).ElementAt(devNumber);
             using (var reader = new WaveFileReader(device.ID))
             {
                 return new WaveInCapabilities(WaveOut.ProductName(device), reader.WaveFormat.Channels);
             }
         }
-
-        private static MMDeviceCollection Endpoints()
-        {
-            return new MMDeviceEnumerator().EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active);
-        }
     }
 
     public static class WaveOut
     {
-        public static int DeviceCount => Endpoints().Count();
+        public static int DeviceCount => Endpoints(DataFlow.Render).Count();
 
         public static WaveOutCapabilities GetCapabilities(int devNumber)
         {
-            return new WaveOutCapabilities(ProductName(Endpoints().ElementAt(devNumber)), 2);
+            return new WaveOutCapabilities(ProductName(Endpoints(DataFlow.Render).ElementAt(devNumber)), 2);
         }
 
         /// <summary>
@@ -42,9 +37,9 @@ namespace NAudio.Wave
             return name.Length > 31 ? name.Substring(0, 31) : name;
         }
 
-        private static MMDeviceCollection Endpoints()
+        internal static MMDeviceCollection Endpoints(DataFlow dataFlow)
         {
-            return new MMDeviceEnumerator().EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active);
+            return new MMDeviceEnumerator().EnumerateAudioEndPoints(dataFlow, DeviceState.Active);
         }
     }
 
