@@ -47,8 +47,8 @@ namespace NAudio.CoreAudioApi
         /// </summary>
         public void StartRecording()
         {
-            WaveFormat format = WaveFormat;
             var reader = new WaveFileReader(_device.ID);
+            WaveFormat format = _waveFormat ?? reader.WaveFormat;
             var samples = new WdlResamplingSampleProvider(new MultiplexingSampleProvider(new[] { reader.ToSampleProvider() }, format.Channels), format.SampleRate);
             IWaveProvider source = format.Encoding == WaveFormatEncoding.IeeeFloat ? samples.ToWaveProvider() : samples.ToWaveProvider16();
             _stopRequested = false;
