@@ -22,7 +22,7 @@ namespace IXVEVO.Omen.VirtualAudio.AudioUtility
         /// and returns false.
         /// </summary>
         private readonly string _outputFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Temp");
-        private const int SAMPLE_RATE = 44800;
+        private const int SAMPLE_RATE = 44100;
 
         private readonly Action<int> _inputLevelUpdateCallback;
 
@@ -160,14 +160,14 @@ namespace IXVEVO.Omen.VirtualAudio.AudioUtility
 
         /// <summary>
         /// Reads the buffer as interleaved 16-bit stereo. The left-channel maximum is turned into a
-        /// percent of full scale and multiplied by 10, so a maximum of 3277 gives about 100. A
-        /// buffer under 4 bytes makes Max throw.
+        /// percent of full scale and multiplied by 10, so a maximum of 3277 gives about 100. Only
+        /// the recorded bytes count, and fewer than 4 give 0.
         /// </summary>
         private static double GetInputLevel(WaveInEventArgs e)
         {
             int numOfChannels = 2;
             int numOfBytesPerChannel = 2;
-            int numOfSamples = e.Buffer.Length / numOfChannels / numOfBytesPerChannel;
+            int numOfSamples = e.BytesRecorded / numOfChannels / numOfBytesPerChannel;
             var channelLeft = new short[numOfSamples];
             var channelRight = new short[numOfSamples];
 
@@ -178,19 +178,18 @@ namespace IXVEVO.Omen.VirtualAudio.AudioUtility
                 channelRight[i] = BitConverter.ToInt16(e.Buffer, byteIndex + 2);
             }
 
-            double inputDB = channelLeft.Max() / 327.68 * 10d;
+            double inputDB = channelLeft.DefaultIfEmpty().Max() / 327.68 * 10d;
 
             return inputDB;
         }
 
         /// <summary>
-        /// Subscribers run before the writer is disposed, so the WAV header is not yet complete
-        /// while they run.
+        /// The writer is disposed before subscribers run, so they find a complete WAV file.
         /// </summary>
         private void OnRecordingStopped(object sender, StoppedEventArgs e)
         {
-            RecordingStoppedEvent?.Invoke(sender, e);
             FinalizeWaveFile();
+            RecordingStoppedEvent?.Invoke(sender, e);
         }
     }
 }

@@ -22,10 +22,19 @@ namespace AudioUtility.Tests
                 device.AudioEndpointVolume.Mute = true;
                 var levels = new ConcurrentQueue<int>();
                 var stopped = new ManualResetEventSlim();
+                TimeSpan heard = TimeSpan.Zero;
                 string file;
                 using (var recorder = new AudioRecorder(device, levels.Enqueue))
                 {
-                    recorder.RecordingStoppedEvent = (sender, e) => stopped.Set();
+                    // A subscriber may open the recording as soon as it is told of the stop.
+                    recorder.RecordingStoppedEvent = (sender, e) =>
+                    {
+                        using (var reader = new WaveFileReader(recorder.GetRecordFile()))
+                        {
+                            heard = reader.TotalTime;
+                        }
+                        stopped.Set();
+                    };
                     Assert.True(recorder.Record());
                     Assert.False(device.AudioEndpointVolume.Mute);
                     Thread.Sleep(1000);
@@ -36,9 +45,10 @@ namespace AudioUtility.Tests
 
                 Assert.Equal(Path.Combine(folder.Root, "Temp", "WasapiCapture 44kHz stereo.wav"), file);
                 Assert.NotEmpty(levels);
+                Assert.InRange(heard.TotalSeconds, 0.8, 1.5);
                 using (var reader = new WaveFileReader(file))
                 {
-                    Assert.Equal(new WaveFormat(44800, 16, 2), reader.WaveFormat);
+                    Assert.Equal(new WaveFormat(44100, 16, 2), reader.WaveFormat);
                     Assert.InRange(reader.TotalTime.TotalSeconds, 0.8, 1.5);
                     float[] samples = DeviceFolder.ReadSamples(reader.ToSampleProvider());
                     Assert.InRange(samples.Max(), 0.45f, 0.55f);
