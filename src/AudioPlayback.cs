@@ -47,8 +47,8 @@ namespace IXVEVO.Omen.VirtualAudio.AudioUtility
         {
             try
             {
-                int txtBar = (int)Math.Round(_playbackDevice.AudioMeterInformation.MasterPeakValue * 100);
-                _outputLevelUpdateCallback?.Invoke(txtBar);
+                int level = (int)Math.Round(_playbackDevice.AudioMeterInformation.MasterPeakValue * 100);
+                _outputLevelUpdateCallback?.Invoke(level);
             }
             catch (Exception)
             {
@@ -137,12 +137,10 @@ namespace IXVEVO.Omen.VirtualAudio.AudioUtility
         {
             CloseWaveOut();
 
-            var sharedMode = true;
+            var useEventSync = true;
 
-            // The third argument is useEventSync, and 300 is the latency in milliseconds.
-            var wasapiOut = new WasapiOut(_playbackDevice, AudioClientShareMode.Shared, sharedMode, 300);
-
-            _wavePlayer = wasapiOut;
+            // 300 is the latency in milliseconds.
+            _wavePlayer = new WasapiOut(_playbackDevice, AudioClientShareMode.Shared, useEventSync, 300);
             // This subscribes the delegate held by the property at this moment. A later assignment
             // to OnPlaybackStopped does not reach this player.
             _wavePlayer.PlaybackStopped += OnPlaybackStopped;
@@ -155,20 +153,15 @@ namespace IXVEVO.Omen.VirtualAudio.AudioUtility
         {
             if (_wavePlayer != null)
             {
-                _wavePlayer?.Stop();
-                _wavePlayer?.Dispose();
+                _wavePlayer.Stop();
+                _wavePlayer.Dispose();
                 _wavePlayer = null;
             }
             if (_audioFileReader != null)
             {
-                _audioFileReader?.Dispose();
+                _audioFileReader.Dispose();
                 _setVolumeDelegate = null;
                 _audioFileReader = null;
-            }
-            if (_wavePlayer != null)
-            {
-                _wavePlayer?.Dispose();
-                _wavePlayer = null;
             }
         }
         /// <summary>
@@ -181,12 +174,12 @@ namespace IXVEVO.Omen.VirtualAudio.AudioUtility
             float maxDecibel = 3;
             float minDecibel = -60;
 
-            var maxOutside = e.MaxSampleValues[0];
-            var decibelBefore = (float)(20 * Math.Log10(maxOutside));
+            var peak = e.MaxSampleValues[0];
+            var decibelBefore = (float)(20 * Math.Log10(peak));
             float decibel = decibelBefore < minDecibel ? minDecibel : decibelBefore;
             decibel = decibel > maxDecibel ? maxDecibel : decibel;
-            var txtBar = (int)(((decibel - minDecibel) / (maxDecibel - minDecibel)) * 100);
-            _outputLevelUpdateCallback?.Invoke(txtBar);
+            var level = (int)(((decibel - minDecibel) / (maxDecibel - minDecibel)) * 100);
+            _outputLevelUpdateCallback?.Invoke(level);
         }
     }
 }
