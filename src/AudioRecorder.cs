@@ -104,17 +104,16 @@ namespace IXVEVO.Omen.VirtualAudio.AudioUtility
         private IWaveIn CreateWaveInDevice()
         {
             int channels = 2;
-            int sampleRate = SAMPLE_RATE;
 
-            var newWave = new WasapiCapture(_selectedRecordDevice)
+            var capture = new WasapiCapture(_selectedRecordDevice)
             {
-                WaveFormat = new WaveFormat(sampleRate, channels)
+                WaveFormat = new WaveFormat(SAMPLE_RATE, channels)
             };
 
-            newWave.DataAvailable += OnDataAvailable;
-            newWave.RecordingStopped += OnRecordingStopped;
+            capture.DataAvailable += OnDataAvailable;
+            capture.RecordingStopped += OnRecordingStopped;
 
-            return newWave;
+            return capture;
         }
 
         /// <summary>
@@ -147,8 +146,8 @@ namespace IXVEVO.Omen.VirtualAudio.AudioUtility
         /// </summary>
         private void OnDataAvailable(object sender, WaveInEventArgs e)
         {
-            int txtBarInput = (int)GetInputLevel(e);
-            _inputLevelUpdateCallback?.Invoke(txtBarInput);
+            int inputLevel = (int)GetInputLevel(e);
+            _inputLevelUpdateCallback?.Invoke(inputLevel);
 
             _writer.Write(e.Buffer, 0, e.BytesRecorded);
             var seconds = (int)(_writer.Length / _writer.WaveFormat.AverageBytesPerSecond);
@@ -175,12 +174,10 @@ namespace IXVEVO.Omen.VirtualAudio.AudioUtility
             {
                 var byteIndex = i * numOfChannels * numOfBytesPerChannel;
                 channelLeft[i] = BitConverter.ToInt16(e.Buffer, byteIndex);
-                channelRight[i] = BitConverter.ToInt16(e.Buffer, byteIndex + 2);
+                channelRight[i] = BitConverter.ToInt16(e.Buffer, byteIndex + numOfBytesPerChannel);
             }
 
-            double inputDB = channelLeft.DefaultIfEmpty().Max() / 327.68 * 10d;
-
-            return inputDB;
+            return channelLeft.DefaultIfEmpty().Max() / 327.68 * 10d;
         }
 
         /// <summary>
