@@ -157,7 +157,7 @@ namespace IXVEVO.Omen.VirtualAudio.AudioUtility
             try
             {
                 var enumerator = new MMDeviceEnumerator();
-                return enumerator?.GetDefaultAudioEndpoint(DataFlow.Render, Role.Console);
+                return enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Console);
             }
             catch (System.Exception ex)
             {
@@ -176,7 +176,7 @@ namespace IXVEVO.Omen.VirtualAudio.AudioUtility
             try
             {
                 var enumerator = new MMDeviceEnumerator();
-                return enumerator?.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Console);
+                return enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Console);
             }
             catch (System.Exception ex)
             {
@@ -200,8 +200,8 @@ namespace IXVEVO.Omen.VirtualAudio.AudioUtility
                 var policy = GetAduioPolicyConfig();
                 if (policy != null)
                 {
-                    policy.SetDefaultEndpoint(device.ID, AudioDevices.ERole.eConsole);
-                    policy.SetDefaultEndpoint(device.ID, AudioDevices.ERole.eCommunications);
+                    policy.SetDefaultEndpoint(device.ID, ERole.eConsole);
+                    policy.SetDefaultEndpoint(device.ID, ERole.eCommunications);
                 }
                 isSuccess = true;
             }
